@@ -1,4 +1,4 @@
-using Mcz.Licensing;
+using Obrenix.Licensing;
 
 namespace UnrealMcp.Server
 {

@@ -154,7 +154,7 @@ public sealed class EditorProcess(UnrealOptions options, UnrealConnection connec
     }
 
     /// <summary>Poll until <paramref name="projectName"/>'s bridge answers (or the process exits / the timeout hits). Returns the editor state, or null.</summary>
-    public async Task<JsonNode?> WaitForBridgeAsync(TimeSpan timeout, Process? process, CancellationToken ct, string? projectName = null)
+    public async Task<JsonNode?> WaitForBridgeAsync(TimeSpan timeout, Process? process = null, CancellationToken ct = default, string? projectName = null)
     {
         // Without an explicit name, the scoped project is waited for only when the scope has no
         // port. A scope with a fixed port goes straight to the connection instead.

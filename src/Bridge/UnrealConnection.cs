@@ -128,6 +128,10 @@ public sealed class UnrealConnection : IAsyncDisposable
         }
     }
 
+    /// <summary>The same, for the argument map every tool builds.</summary>
+    public Task<JsonNode> CallAsync(string cmd, Args? parameters, TimeSpan? timeout = null, CancellationToken ct = default)
+        => CallAsync(cmd, (object)parameters, timeout, ct);
+
     /// <summary>
     /// Reads the editor's project the first time a link is used and compares it with what the call
     /// expected. A wrong name is refused before the command runs rather than after, because the damage

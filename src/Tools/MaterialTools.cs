@@ -31,7 +31,7 @@ public static class MaterialTools
             ["material"] = material,
             ["nodes"] = nodes,
             ["properties"] = properties,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// properties goes through Results.Flexible so the caller may pass an object, as in the
@@ -55,7 +55,7 @@ public static class MaterialTools
             ["x"] = x,
             ["y"] = y,
             ["properties"] = Results.Flexible(properties),
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// node normally takes an id from mat_get_graph; the description says a unique parameter name
@@ -79,7 +79,7 @@ public static class MaterialTools
             ["properties"] = Results.Flexible(properties),
             ["x"] = x,
             ["y"] = y,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// nodes is not nullable, unlike the optional filters elsewhere, because deletion needs
@@ -97,7 +97,7 @@ public static class MaterialTools
         {
             ["material"] = material,
             ["nodes"] = nodes,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// Argument keys sent to the bridge are snake_case (from_output, to_input) while the C#
@@ -124,7 +124,7 @@ public static class MaterialTools
             ["to"] = to,
             ["to_input"] = toInput,
             ["property"] = property,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// Give either node (with an optional input, defaulting to the first pin) or property for a
@@ -145,7 +145,7 @@ public static class MaterialTools
             ["node"] = node,
             ["input"] = input,
             ["property"] = property,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// Only tool here without Destructive or ReadOnly: it recompiles, and for a Material Function
@@ -162,7 +162,7 @@ public static class MaterialTools
         => Results.Text(await unreal.CallAsync("mat_compile", new Args
         {
             ["material"] = material,
-        }, timeout: TimeSpan.FromMinutes(10), cancellationToken: ct));
+        }, timeout: TimeSpan.FromMinutes(10), ct: ct));
 
     /// <summary>
     /// Only node positions change, not links, but the tool is still marked Destructive because it
@@ -177,7 +177,7 @@ public static class MaterialTools
         => Results.Text(await unreal.CallAsync("mat_layout", new Args
         {
             ["material"] = material,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// overriddenOnly is sent as overridden_only. When null, no filter is sent and the bridge's
@@ -194,7 +194,7 @@ public static class MaterialTools
         {
             ["instance"] = instance,
             ["overridden_only"] = overriddenOnly,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// The description gives the value shapes for each parameter kind: numbers, {r,g,b,a},
@@ -218,7 +218,7 @@ public static class MaterialTools
             ["parameters"] = Results.Flexible(parameters),
             ["parent"] = parent,
             ["reset"] = reset,
-        }, cancellationToken: ct));
+        }, ct: ct));
 
     /// <summary>
     /// Marked Destructive though it only reads unless fix or usages is given, since one call can
@@ -239,5 +239,5 @@ public static class MaterialTools
             ["material"] = material,
             ["fix"] = fix,
             ["usages"] = usages,
-        }, timeout: TimeSpan.FromMinutes(5), cancellationToken: ct));
+        }, timeout: TimeSpan.FromMinutes(5), ct: ct));
 }

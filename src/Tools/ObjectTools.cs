@@ -71,7 +71,7 @@ public static class ObjectTools
         => Results.Text(await unreal.CallAsync("call_function", new()
         {
             ["object"] = @object, ["function"] = function, ["args"] = Results.Flexible(args)
-        }, timeoutOverride: TimeSpan.FromMinutes(5), ct: ct));
+        }, timeout: TimeSpan.FromMinutes(5), ct: ct));
 
     /// <summary>
     /// The properties and functions flags are independent. A null flag is sent as null and left to
@@ -254,7 +254,7 @@ public static class ObjectTools
      Description("Open a level in the editor. Saves unsaved changes first; with saveCurrent=false it fails if the current level has unsaved changes.")]
     public static async Task<string> LoadLevel(UnrealConnection unreal, string level, bool? saveCurrent = null, CancellationToken ct = default)
         => Results.Text(await unreal.CallAsync("load_level", new() { ["level"] = level, ["save_current"] = saveCurrent },
-            timeoutOverride: TimeSpan.FromMinutes(10), ct: ct));
+            timeout: TimeSpan.FromMinutes(10), ct: ct));
 
     /// <summary>
     /// Creating a level can also save the current one and write the new asset to saveAs, so it gets
@@ -268,7 +268,7 @@ public static class ObjectTools
         [Description("Save the current level's unsaved changes first (default true); false fails if it has unsaved changes")] bool? saveCurrent = null,
         CancellationToken ct = default)
         => Results.Text(await unreal.CallAsync("new_level", new() { ["save_as"] = saveAs, ["template"] = template, ["save_current"] = saveCurrent },
-            timeoutOverride: TimeSpan.FromMinutes(5), ct: ct));
+            timeout: TimeSpan.FromMinutes(5), ct: ct));
 
     /// <summary>
     /// Start and end are required and sent as raw JsonElements, not through Results.Flexible. The

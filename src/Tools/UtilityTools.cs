@@ -48,7 +48,7 @@ public static class UtilityTools
                 endpoint = $"{unreal.Options.Host}:{unreal.CurrentPort}",
                 error = e.Message,
                 editorRunning = editor.RunningEditors()
-                    .Select(p => new { pid = p.pid, cmdLine = p.cmdLine }).ToArray(),
+                    .Select(p => new { pid = p.Pid, name = p.Name }).ToArray(),
                 projectResolved = editor.ResolveProject(null)
             });
         }
