@@ -243,6 +243,7 @@ public sealed class EditorProcess(UnrealOptions options, UnrealConnection connec
         try { proc = Process.Start(psi) ?? throw new UnrealException("Could not start UnrealBuildTool"); }
         catch (Exception ex) when (ex is not UnrealException) { throw new UnrealException($"Could not start UnrealBuildTool ({file}): {ex.Message}"); }
         string output;
+        int exitCode;
         using (proc)
         {
             // Both pipes are drained concurrently before waiting for exit. Waiting first could
@@ -253,11 +254,12 @@ public sealed class EditorProcess(UnrealOptions options, UnrealConnection connec
             // Stderr is appended after all of stdout rather than interleaved, so problem lines
             // keep their per-stream order only.
             output = await stdout + await stderr;
+            exitCode = proc.ExitCode;
         }
         var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToList();
         // At most 60 problem lines are returned. The tail below keeps the last 25 lines.
         var problems = lines.Where(l => BuildProblem.IsMatch(l)).Take(60).ToList();
-        return new JsonObject { ["success"] = proc.ExitCode == 0, ["exitCode"] = proc.ExitCode, ["seconds"] = Math.Round(sw.Elapsed.TotalSeconds, 1),
+        return new JsonObject { ["success"] = exitCode == 0, ["exitCode"] = exitCode, ["seconds"] = Math.Round(sw.Elapsed.TotalSeconds, 1),
             ["target"] = targetName, ["command"] = $"{file} {string.Join(' ', args)}",
             ["problems"] = new JsonArray([.. problems.Select(p => (JsonNode?)p)]), ["tail"] = new JsonArray([.. lines.TakeLast(25).Select(p => (JsonNode?)p)]) };
     }
