@@ -76,6 +76,23 @@ public class CommandLineTests
         Assert.Contains("State: TrialEnded", status.Out);
         Assert.Contains("Buy or renew: https://", status.Out);
     }
+    [Fact]
+    public void Selftest_passes_against_the_editor_and_fails_without_one()
+    {
+        using var home = new Home();
+        using (var editor = new StandInEditor(home))
+        {
+            var ok = Server.Run(home, "--selftest", "--port", editor.Port.ToString());
+            Assert.Equal(0, ok.Code);
+            Assert.Contains("project Game at 127.0.0.1:" + editor.Port, ok.Out);
+            Assert.Contains("level               : /Game/Maps/Untitled, actors 0, PIE false", ok.Out);
+            Assert.Contains("bridge commands     : 14", ok.Out);
+            Assert.EndsWith("SELFTEST OK\n", ok.Out);
+        }
+        var failed = Server.Run(home, "--selftest", "--port", "9890");
+        Assert.Equal(1, failed.Code);
+        Assert.StartsWith("SELFTEST FAILED: Cannot reach the Unreal Editor at 127.0.0.1:9890", failed.Err);
+    }
 }
 
 public static class Trial

@@ -123,3 +123,82 @@ public sealed class FakeBridge : IDisposable
 
     public void Dispose() => _listener.Stop();
 }
+
+/// <summary>The stand-in editor (stubs/UnrealEditor), started through the stand-in engine as launch_editor starts it.</summary>
+public sealed class StandInEditor : IDisposable
+{
+    public static string Repo { get; } = FindRepo();
+    public static string Engine => Path.Combine(Repo, "stubs", "UnrealEngine");
+
+    private readonly Process _process;
+    public string ProjectFile { get; }
+    public int Port { get; }
+
+    public StandInEditor(Home home, string project = "Game")
+    {
+        ProjectFile = Project(home, project);
+        var psi = new ProcessStartInfo(Path.Combine(Engine, "Engine", "Binaries", "Linux", "UnrealEditor")) { RedirectStandardOutput = true };
+        psi.ArgumentList.Add(ProjectFile);
+        _process = Process.Start(psi)!;
+        // The stand-in's first line names the port it listens on.
+        var line = _process.StandardOutput.ReadLine() ?? throw new InvalidOperationException("the stand-in editor did not start");
+        Port = int.Parse(line[(line.LastIndexOf(':') + 1)..]);
+    }
+
+    /// <summary>A project folder with its .uproject, as a user has one.</summary>
+    public static string Project(Home home, string project)
+    {
+        var file = Path.Combine(home.Dir, "Projects", project, project + ".uproject");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, """{"FileVersion": 3, "EngineAssociation": "5.6"}""");
+        return file;
+    }
+
+    private static string FindRepo()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill(true);
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
+
+/// <summary>One stand-in editor and the server in front of it, for the tests of the editor jobs.</summary>
+public sealed class EditorSession : IAsyncDisposable
+{
+    public Home Home { get; } = new();
+    public StandInEditor Editor { get; }
+    public McpClient Client { get; private set; } = null!;
+
+    private EditorSession() => Editor = new StandInEditor(Home);
+
+    public static async Task<EditorSession> StartAsync(params string[] serverArgs)
+    {
+        var session = new EditorSession();
+        session.Client = await Server.StartAsync(session.Home, serverArgs);
+        return session;
+    }
+
+    /// <summary>Calls a tool that the stand-in echoes and returns the params that reached the editor.</summary>
+    public async Task<JsonNode> SentAsync(string tool, object? args = null, string? command = null)
+    {
+        var (error, text) = await Client.CallAsync(tool, args);
+        Assert.False(error, text);
+        var echo = JsonNode.Parse(text)!;
+        Assert.Equal(command ?? tool, (string)echo["command"]!);
+        return echo["params"]!;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Client.DisposeAsync();
+        Editor.Dispose();
+        Home.Dispose();
+    }
+}
