@@ -15,7 +15,9 @@ public sealed class EditorRouter(UnrealOptions options)
     private static readonly string[] Unscoped = ["list_editors", "license_status", "license_install"];
 
     private static readonly TimeSpan CacheFor = TimeSpan.FromSeconds(5);
-    private (DateTime At, IReadOnlyList<EditorInfo> Editors)? _cache;
+    private volatile Discovery? _cache;
+
+    private sealed record Discovery(DateTime At, IReadOnlyList<EditorInfo> Editors);
 
     /// <summary>Pings the configured port and 9878-9899 in parallel; one entry per answering bridge, by port.</summary>
     public async Task<IReadOnlyList<EditorInfo>> DiscoverAsync(bool refresh, CancellationToken ct)
@@ -26,7 +28,7 @@ public sealed class EditorRouter(UnrealOptions options)
             .Where(p => p is not (9876 or 9877)).Distinct();
         var found = await Task.WhenAll(ports.Select(port => ProbeAsync(port, ct)));
         IReadOnlyList<EditorInfo> editors = found.OfType<EditorInfo>().OrderBy(e => e.Port).ToList();
-        _cache = (DateTime.UtcNow, editors);
+        _cache = new Discovery(DateTime.UtcNow, editors);
         return editors;
     }
 
