@@ -12,7 +12,7 @@ public sealed class EditorRouter(UnrealOptions options)
     public const int FirstPort = 9878, LastPort = 9899;
 
     /// <summary>Tools that never get a scope: they take no 'editor' argument.</summary>
-    private static readonly string[] Unscoped = ["list_editors", "license_status", "license_install"];
+    private static readonly string[] Unscoped = ["list_editors", Tools.LicenseTools.StatusTool, Tools.LicenseTools.InstallTool];
 
     private static readonly TimeSpan CacheFor = TimeSpan.FromSeconds(5);
     private volatile Discovery? _cache;

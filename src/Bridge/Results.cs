@@ -19,7 +19,7 @@ public static class Results
         if (value is not { } v || v.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined) return null;
         if (v.ValueKind == JsonValueKind.String && v.GetString()!.TrimStart() is ['{' or '[', ..] text)
         {
-            try { return JsonDocument.Parse(text).RootElement.Clone(); }
+            try { return JsonSerializer.Deserialize<JsonElement>(text); }
             catch (JsonException) { }
         }
         return v;
