@@ -54,8 +54,10 @@ public sealed class EditorRouter(UnrealOptions options)
 
     /// <summary>
     /// The scope a call runs under. No target: the one running editor (null when none runs; refused
-    /// while several run). A number is a port; a name is the running editor of that project, or, when
-    /// none runs under it, that project on the default port, which the connection's project check guards.
+    /// while several run, except for use_editor, which names its editor by its own arguments). A number
+    /// is a port; a name is the running editor of that project, or, when none runs under it, that
+    /// project on the default port, which the connection's project check guards. use_editor's own
+    /// check ("use_editor_check") needs a port, so there a name that no running editor has is refused.
     /// </summary>
     public async Task<EditorTarget?> ResolveAsync(string? target, string toolName, CancellationToken ct)
     {
@@ -63,8 +65,8 @@ public sealed class EditorRouter(UnrealOptions options)
         var editors = await DiscoverAsync(false, ct);
         if (string.IsNullOrWhiteSpace(target))
         {
-            if (editors.Count > 1)
-                throw new UnrealException($"Several editors are running ({string.Join(", ", editors.Select(e => $"{e.Project} on port {e.Port}"))}): " +
+            if (editors.Count > 1 && toolName != "use_editor")
+                throw new UnrealException($"Several editors are running ({Running(editors)}): " +
                     "pass editor=\"<project>\" (or the bridge port) to say which one this call is for.");
             return editors.Count == 1 ? ToTarget(editors[0]) : null;
         }
@@ -74,12 +76,18 @@ public sealed class EditorRouter(UnrealOptions options)
             var there = editors.FirstOrDefault(e => e.Port == port);
             return new EditorTarget(port, there?.Project, there?.ProjectFile);
         }
-        var named = Named(editors, target) ?? Named(await DiscoverAsync(true, ct), target);
+        editors = Named(editors, target) is null ? await DiscoverAsync(true, ct) : editors;
+        var named = Named(editors, target);
+        if (named is null && toolName == "use_editor_check")
+            throw new UnrealException($"No editor of project '{target}' is running (running: {(editors.Count == 0 ? "none" : Running(editors))}).");
         return named is null ? new EditorTarget(null, target, null) : ToTarget(named);
     }
 
     private static EditorInfo? Named(IReadOnlyList<EditorInfo> editors, string project) =>
         editors.FirstOrDefault(e => string.Equals(e.Project, project, StringComparison.OrdinalIgnoreCase));
+
+    private static string Running(IReadOnlyList<EditorInfo> editors) =>
+        string.Join(", ", editors.Select(e => $"{e.Project} on port {e.Port}"));
 
     private static EditorTarget ToTarget(EditorInfo e) => new(e.Port, e.Project, e.ProjectFile);
 }

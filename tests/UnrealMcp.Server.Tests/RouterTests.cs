@@ -22,6 +22,16 @@ public class RouterTests
         Assert.Equal(["get_selection"], b.Received.Select(r => r.Cmd));
         Assert.Equal(["get_cvar"], a.Received.Select(r => r.Cmd));
 
+        // use_editor names its editor by its own arguments, and only a running project passes its check.
+        var use = await client.CallAsync("use_editor", new { project = "Beta" });
+        Assert.False(use.Error, use.Text);
+        Assert.Contains("\"port\":9881", use.Text);
+        Assert.Contains("keep passing editor=\\u0022Beta\\u0022", use.Text);
+        Assert.Equal("get_editor_state", b.Received.Last().Cmd);
+        var gamma = await client.CallAsync("use_editor", new { project = "Gamma" });
+        Assert.True(gamma.Error);
+        Assert.Contains("No editor of project 'Gamma' is running (running: Alpha on port 9878, Beta on port 9881)", gamma.Text);
+
         var list = await client.CallAsync("list_editors");
         Assert.Contains("\"project\":\"Alpha\",\"port\":9878", list.Text);
         Assert.Contains("\"project\":\"Beta\",\"port\":9881", list.Text);
