@@ -76,8 +76,7 @@ public sealed class EditorRouter(UnrealOptions options)
             var there = editors.FirstOrDefault(e => e.Port == port);
             return new EditorTarget(port, there?.Project, there?.ProjectFile);
         }
-        editors = Named(editors, target) is null ? await DiscoverAsync(true, ct) : editors;
-        var named = Named(editors, target);
+        var named = Named(editors, target) ?? Named(editors = await DiscoverAsync(true, ct), target);
         if (named is null && toolName == "use_editor_check")
             throw new UnrealException($"No editor of project '{target}' is running (running: {(editors.Count == 0 ? "none" : Running(editors))}).");
         return named is null ? new EditorTarget(null, target, null) : ToTarget(named);
