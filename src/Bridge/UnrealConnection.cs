@@ -408,13 +408,21 @@ public sealed class UnrealConnection : IAsyncDisposable
         }
     }
 
-    /// <summary>Re-points the single-editor path. Live channels are unaffected; they are answered by their port, not this.</summary>
+    /// <summary>Re-points the single-editor path. Live channels stay and are answered by their port, unless the host changes: then their links to the old host are closed, so the next call connects to the new one.</summary>
     public Task SwitchTargetAsync(string host, int port, CancellationToken ct = default)
     {
+        var oldHost = _options.Host;
         // Mutates the shared options object, so anything else holding the same instance sees the
         // new host and port too.
         _options.Host = host;
         _options.Port = port;
+        if (host != oldHost)
+        {
+            foreach (var channel in _channels.Values)
+            {
+                channel.Link?.Kill(new IOException("Unreal host changed"));
+            }
+        }
         return Task.CompletedTask;
     }
 
