@@ -11,7 +11,7 @@ using UnrealMcp.Server.Bridge;
 
 // --register / --unregister: add or remove this server in the Claude Desktop configuration.
 if (args.Contains("--register") || args.Contains("--unregister"))
-    return UnrealMcp.Server.Bridge.ClaudeConfig.Run(args);
+    return ClaudeConfig.Run(args);
 
 // Licensing: --license hands the remaining arguments to the licence command line.
 var license = new ProductLicense(Products.UnrealMcp);
@@ -161,7 +161,7 @@ builder.Services
                 // answers "An error occurred invoking ..."), the tool call syntax is appended: that is what a
                 // caller whose syntax is wrong (local AIs) needs, and exceptions usually only happen there
                 // (JSON binding when a string list is sent as a multi-line string, for example).
-                var hint = (ctx.MatchedPrimitive as McpServerTool) is { } matchedTool
+                var hint = ctx.MatchedPrimitive is McpServerTool matchedTool
                     ? ToolArgs.Hint(matchedTool.ProtocolTool.InputSchema, ctx.Params?.Arguments) : null;
                 throw new McpException(
                     $"{ctx.Params?.Name}: {ex.Message}" + (hint == null ? "" : " " + hint), ex);
@@ -220,7 +220,7 @@ static class SelfTest
 
             Console.WriteLine($"Connected to Unreal {pong?["engine"]} project {pong?["project"]} at {options.Host}:{options.Port}");
             Console.WriteLine($"  first ping          : {first:0.0} ms");
-            Console.WriteLine($"  {50} concurrent pings : {avg:0.00} ms avg");
+            Console.WriteLine($"  50 concurrent pings : {avg:0.00} ms avg");
             Console.WriteLine($"  level               : {state?["level"]}, actors {state?["actorCount"]}, PIE {state?["pieRunning"]}");
             Console.WriteLine($"  bridge commands     : {cmds?["count"]}");
             Console.WriteLine($"  viewport capture    : {b64 / 1024} KB base64");

@@ -79,7 +79,7 @@ namespace UnrealMcp.Server.Tools
         /// </summary>
         [McpServerTool(Name = "create_font", Destructive = true, Title = "Create font"),
          Description("Create or update a runtime composite Font (for UMG, Slate and canvas text) from FontFace assets imported from .ttf/.otf files. typefaces maps typeface names to FontFace paths in order, e.g. {\"Regular\": \"/Game/UI/Fonts/MyFont-Regular\", \"Bold\": \"/Game/UI/Fonts/MyFont-Bold\"}; the first is the default for canvas text, at legacySize points (default 24). Python cannot build composite fonts.")]
-        public static async Task<string> CreateFont(UnrealMcp.Server.Bridge.UnrealConnection unreal, string path,
+        public static async Task<string> CreateFont(UnrealConnection unreal, string path,
             Dictionary<string, string> typefaces, int? legacySize = null, bool? save = null,
             CancellationToken ct = default) =>
             Results.Text(await unreal.CallAsync("create_font", new Args
