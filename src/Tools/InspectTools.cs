@@ -100,7 +100,7 @@ public static class InspectTools
 
         // The timeout is clamped to 1..7200 seconds; 0 becomes 1 second and 10000 becomes two
         // hours, with 600 when none is given.
-        var timeout = TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds ?? 600, 1, 7200));
+        var timeout = TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds ?? 600, 1, UnrealConnection.MaxTimeout.TotalSeconds));
         return Results.Text(await unreal.CallAsync("exec_python", p, timeout, ct));
     }
 
@@ -120,7 +120,7 @@ public static class InspectTools
     [McpServerTool(Name = "get_job", ReadOnly = true, Title = "Job status"), Description(
         "State of a background job (queued/running/done) and its result once done. Without id: all jobs.")]
     public static async Task<string> GetJob(UnrealConnection unreal, string? id = null, CancellationToken ct = default)
-        => Results.Text(await unreal.CallAsync("get_job", new Args { ["id"] = id }, TimeSpan.FromHours(2), ct));
+        => Results.Text(await unreal.CallAsync("get_job", new Args { ["id"] = id }, UnrealConnection.MaxTimeout, ct));
 
     [McpServerTool(Name = "wait_job", ReadOnly = true, Title = "Wait for job"), Description(
         "Wait until a background job is done (polling) and return its result, or its state when " +
@@ -130,13 +130,13 @@ public static class InspectTools
     {
         // The deadline uses the same 1..7200 second clamp as exec_python_file, so a wait never
         // exceeds two hours.
-        var until = DateTime.UtcNow + TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds ?? 600, 1, 7200));
+        var until = DateTime.UtcNow + TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds ?? 600, 1, UnrealConnection.MaxTimeout.TotalSeconds));
         while (true)
         {
             // Polling passes forget=false so reading the state does not drop the job before its
             // result has been fetched.
             var j = await unreal.CallAsync("get_job", new Args { ["id"] = id, ["forget"] = false },
-                TimeSpan.FromHours(2), ct);
+                UnrealConnection.MaxTimeout, ct);
             // Once done, a second get_job without forget is sent to return the final result.
             if (j?["state"]?.GetValue<string>() == "done")
             {
